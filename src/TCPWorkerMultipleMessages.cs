@@ -371,7 +371,7 @@ namespace ChemistryService
                             hash["Grade"] = value;
                             break;
                         }
-                    case "Type Standard":
+                    case "Standard":
                         {
                             hash["TypeStandard"] = value;
                             break;
