@@ -335,9 +335,9 @@ public class XRayTCPWorkerMultipleMessages : BackgroundService
     {
         try
         {
-            // The month comes first and the hour is 12-hour with AM/PM, matching the date pattern
-            // in ParseMessageToJsonWithDate.
-            string format = "MM/dd/yyyy h:mm:ss tt";
+            // The month comes first, month and day take one or two digits, and the hour is 12-hour
+            // with AM/PM, matching the date pattern in ParseMessageToJsonWithDate.
+            string format = "M/d/yyyy h:mm:ss tt";
             DateTime dateTime = DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
 
             // The round trip through a second text format yields the same date and time as the
