@@ -99,21 +99,24 @@ namespace ChemistryService.Stubs
             }
         }
 
+        /// <summary>Sends a reply as packets of at most PacketSize bytes, the last marked end of message.</summary>
         private static async Task WriteMessageAsync(NetworkStream stream, byte[] message)
         {
             byte packetId = 1;
-            for (int offset = 0; offset < message.Length || offset == 0; offset += PacketSize - 8)
+            int offset = 0;
+            do
             {
                 int length = Math.Min(PacketSize - 8, message.Length - offset);
                 var packet = new byte[length + 8];
                 packet[0] = TabularResult;
-                packet[1] = (byte)(offset + length >= message.Length ? 0x01 : 0x00);
+                packet[1] = (byte)(offset + length == message.Length ? 0x01 : 0x00);
                 BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)packet.Length);
                 packet[6] = packetId++;
                 message.AsSpan(offset, length).CopyTo(packet.AsSpan(8));
                 await stream.WriteAsync(packet);
-                if (length == 0) break;
+                offset += length;
             }
+            while (offset < message.Length);
         }
 
         private static void WritePreLoginReply(TokenWriter reply)
