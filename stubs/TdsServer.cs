@@ -167,7 +167,7 @@ namespace ChemistryService.Stubs
         private void WriteRpcReply(TokenWriter reply, byte[] request)
         {
             var reader = new TokenReader(request);
-            reader.Skip(reader.UInt32At(0)); // ALL_HEADERS
+            reader.Skip(reader.Int32At(0)); // ALL_HEADERS
             int nameLength = reader.UShort();
             if (nameLength == 0xFFFF)
             {
@@ -299,7 +299,7 @@ namespace ChemistryService.Stubs
 
             public byte Peek() => _data[_position];
 
-            public int UInt32At(int offset) => BinaryPrimitives.ReadInt32LittleEndian(_data.AsSpan(offset));
+            public int Int32At(int offset) => BinaryPrimitives.ReadInt32LittleEndian(_data.AsSpan(offset));
 
             public void Skip(int count) => _position += count;
 
@@ -343,7 +343,12 @@ namespace ChemistryService.Stubs
                     case 0xE7: // NVARCHAR
                         int maxLength = UShort();
                         Bytes(5); // collation
-                        return maxLength == 0xFFFF ? PartiallyLengthPrefixed() : UShort() is var length && length == 0xFFFF ? null : Encoding.Unicode.GetString(Bytes(length));
+                        if (maxLength == 0xFFFF)
+                        {
+                            return PartiallyLengthPrefixed();
+                        }
+                        int length = UShort();
+                        return length == 0xFFFF ? null : Encoding.Unicode.GetString(Bytes(length));
                     default:
                         throw new NotSupportedException($"The stand-in takes no parameter of type 0x{type:X2}.");
                 }
@@ -357,7 +362,7 @@ namespace ChemistryService.Stubs
                     return null;
                 }
                 var text = new StringBuilder();
-                for (int chunk = UInt32At(_position); chunk != 0; chunk = UInt32At(_position))
+                for (int chunk = Int32At(_position); chunk != 0; chunk = Int32At(_position))
                 {
                     Skip(4);
                     text.Append(Encoding.Unicode.GetString(Bytes(chunk)));
