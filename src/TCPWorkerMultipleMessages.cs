@@ -70,6 +70,8 @@ namespace ChemistryService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to start initial TCP Listener.");
+                // The listener loop retries the start as it does after a network change.
+                _restartListener = true;
             }
 
             var lastLogTime = DateTime.UtcNow;
@@ -184,49 +186,59 @@ namespace ChemistryService
 
                     stream.ReadTimeout = 5000; // 5 secondi di timeout inattivitˆ
                     var buffer = new byte[_maxBuffer];
+                    var pending = string.Empty;
+                    var closed = false;
 
-                    while (!stoppingToken.IsCancellationRequested)
+                    while (!closed && !stoppingToken.IsCancellationRequested)
                     {
                         int dataLength;
 
                         try
                         {
                             // Attende dati fino al timeout
-                            dataLength = await stream.ReadAsync(buffer, 0, buffer.Length, stoppingToken);
+                            using var idle = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+                            idle.CancelAfter(stream.ReadTimeout);
+                            dataLength = await stream.ReadAsync(buffer, 0, buffer.Length, idle.Token);
                         }
-                        catch (IOException ex) when (ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut })
+                        catch (OperationCanceledException) when (!stoppingToken.IsCancellationRequested)
                         {
                             _logger.LogWarning("Timeout waiting for TCP data. Closing connection.");
-                            break;
+                            dataLength = 0;
                         }
 
-                        if (dataLength == 0)
+                        // Nessun dato pi¨ in arrivo = connessione chiusa
+                        closed = dataLength == 0;
+
+                        // A message starts at its Date key, so it is whole once the next one starts
+                        // or the connection closes or times out.
+                        pending += System.Text.Encoding.UTF8.GetString(buffer, 0, dataLength);
+                        var nextMessage = Regex.Match(pending, "\\sDate:");
+                        while (nextMessage.Success || (closed && pending.Length > 0))
                         {
-                            // Nessun dato pi¨ in arrivo = connessione chiusa
-                            break;
-                        }
+                            var receivedData = pending.Substring(0, nextMessage.Success ? nextMessage.Index + 1 : pending.Length);
+                            pending = pending.Substring(receivedData.Length);
+                            nextMessage = Regex.Match(pending, "\\sDate:");
 
-                        var receivedData = System.Text.Encoding.UTF8.GetString(buffer, 0, dataLength);
+                            // Line breaks are collapsed to spaces so the whole message can be
+                            // tokenised on spaces.
+                            var cleaned = System.Text.RegularExpressions.Regex.Replace(receivedData, "[\\r\\n]+", " ");
+                            _logger.LogInformation("Chemistry - receivedData: {receivedData}", cleaned);
 
-                        // Line breaks are collapsed to spaces so the whole message can be
-                        // tokenised on spaces.
-                        var cleaned = System.Text.RegularExpressions.Regex.Replace(receivedData, "[\\r\\n]+", " ");
-                        _logger.LogInformation("Chemistry - receivedData: {receivedData}", cleaned);
+                            var jsonResult = ParseMessageToJsonWithDate(cleaned);
+                            _logger.LogInformation("Chemistry - jsonResult: {jsonResult}", jsonResult);
 
-                        var jsonResult = ParseMessageToJsonWithDate(cleaned);
-                        _logger.LogInformation("Chemistry - jsonResult: {jsonResult}", jsonResult);
-
-                        // ParseMessageToJsonWithDate serialises an empty dictionary as "{}", which
-                        // is not whitespace, so this check alone does not filter out messages with
-                        // no keys.
-                        if (!string.IsNullOrWhiteSpace(jsonResult))
-                        {
-                            _messageQueue.Enqueue(jsonResult);
-                            _queueSemaphore.Release();
-                        }
-                        else
-                        {
-                            _logger.LogWarning("Received an empty or invalid message, ignoring.");
+                            // ParseMessageToJsonWithDate serialises an empty dictionary as "{}", which
+                            // is not whitespace, so this check alone does not filter out messages with
+                            // no keys.
+                            if (!string.IsNullOrWhiteSpace(jsonResult))
+                            {
+                                _messageQueue.Enqueue(jsonResult);
+                                _queueSemaphore.Release();
+                            }
+                            else
+                            {
+                                _logger.LogWarning("Received an empty or invalid message, ignoring.");
+                            }
                         }
                     }
                 }
@@ -467,9 +479,9 @@ namespace ChemistryService
                         cmd.Parameters.AddWithValue("@HeatName", string.IsNullOrWhiteSpace(heatName) ? DBNull.Value : heatName);
                         cmd.Parameters.AddWithValue("@SampleCode", sampleCode);
                         cmd.Parameters.AddWithValue("@SampleSequence", sampleSequence);
-                        cmd.Parameters.AddWithValue("@GradeName", hash.GetValueOrDefault("Grade"));
-                        cmd.Parameters.AddWithValue("@Technician", hash.GetValueOrDefault("Operator"));
-                        cmd.Parameters.AddWithValue("@StandardName", hash.GetValueOrDefault("TypeStandard"));
+                        cmd.Parameters.AddWithValue("@GradeName", hash.GetValueOrDefault("Grade") ?? (object)DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Technician", hash.GetValueOrDefault("Operator") ?? (object)DBNull.Value);
+                        cmd.Parameters.AddWithValue("@StandardName", hash.GetValueOrDefault("TypeStandard") ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@ResultsDate", Timestamp);
 
                         _logger.LogInformation("Inserting Chemistry Sample. Parameters - HeatName: {HeatName}, SampleCode: {SampleCode}, SampleSequence: {SampleSequence}, GradeName: {GradeName}, Technician: {Technician}, ResultsDate: {ResultsDate}",

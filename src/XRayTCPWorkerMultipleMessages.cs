@@ -80,23 +80,32 @@ public class XRayTCPWorkerMultipleMessages : BackgroundService
             using (var stream = client.GetStream())
             {
                 var buffer = new byte[_maxBuffer];
-                while (!stoppingToken.IsCancellationRequested)
+                var pending = string.Empty;
+                var closed = false;
+                while (!closed && !stoppingToken.IsCancellationRequested)
                 {
-                    // A single read may hold part of a report or several reports; each read is
-                    // parsed as one message, so a report split across reads becomes two partial
-                    // entries and two reports in one read merge, later keys overwriting earlier
-                    // ones.
+                    // A single read may hold part of a report or several reports. A report starts
+                    // at its Date key, so it is whole once the next one starts or the connection
+                    // closes.
                     var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, stoppingToken);
-                    if (bytesRead == 0) break;
+                    closed = bytesRead == 0;
 
-                    var receivedData = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                    var cleanString = Regex.Replace(receivedData, @"[\r\n]+", " ");
-                    _logger.LogInformation("XRay - receivedData: {receivedData}", cleanString);
+                    pending += Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    var nextReport = Regex.Match(pending, @"\sDate:");
+                    while (nextReport.Success || (closed && pending.Length > 0))
+                    {
+                        var receivedData = pending.Substring(0, nextReport.Success ? nextReport.Index + 1 : pending.Length);
+                        pending = pending.Substring(receivedData.Length);
+                        nextReport = Regex.Match(pending, @"\sDate:");
 
-                    var jsonResult = ParseMessageToJsonWithDate(cleanString);
-                    _logger.LogInformation("XRay - jsonResult: {jsonResult}", jsonResult);
-                    _messageQueue.Enqueue(jsonResult);
-                    _queueSemaphore.Release();
+                        var cleanString = Regex.Replace(receivedData, @"[\r\n]+", " ");
+                        _logger.LogInformation("XRay - receivedData: {receivedData}", cleanString);
+
+                        var jsonResult = ParseMessageToJsonWithDate(cleanString);
+                        _logger.LogInformation("XRay - jsonResult: {jsonResult}", jsonResult);
+                        _messageQueue.Enqueue(jsonResult);
+                        _queueSemaphore.Release();
+                    }
                 }
             }
         }
@@ -209,10 +218,10 @@ public class XRayTCPWorkerMultipleMessages : BackgroundService
                 {
                     cmd.CommandType = CommandType.StoredProcedure;
 
-                    cmd.Parameters.AddWithValue("@HeatName", hash.GetValueOrDefault("HeatNumber"));
+                    cmd.Parameters.AddWithValue("@HeatName", hash.GetValueOrDefault("HeatNumber") ?? (object)DBNull.Value);
                     cmd.Parameters.AddWithValue("@SampleDate", Timestamp);
-                    cmd.Parameters.AddWithValue("@SampleCode", hash.GetValueOrDefault("SampleCode"));
-                    cmd.Parameters.AddWithValue("@Method", hash.GetValueOrDefault("Method"));
+                    cmd.Parameters.AddWithValue("@SampleCode", hash.GetValueOrDefault("SampleCode") ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("@Method", hash.GetValueOrDefault("Method") ?? (object)DBNull.Value);
                     
                     _logger.LogInformation("Inserting Xray Sample. Parameters - HeatName: {HeatName}, SampleCode: {SampleCode}, SampleDate: {SampleDate}, Method: {Method}", hash.GetValueOrDefault("HeatNumber"), hash.GetValueOrDefault("SampleCode"), Timestamp, hash.GetValueOrDefault("Method"));
 

@@ -191,8 +191,13 @@ namespace ChemistryService.Stubs
                     {
                         outputs.Add((parameters.Count, name));
                     }
-                    // A parameter sent with the default flag takes its default, which is NULL here.
-                    parameters[name.TrimStart('@')] = (status & 0x02) != 0 ? null : value;
+                    // A parameter sent with the default flag takes the procedure's default, and
+                    // the MES procedures declare none.
+                    if ((status & 0x02) != 0)
+                    {
+                        throw new KeyNotFoundException($"Procedure or function '{procedure}' expects parameter '{name}', which was not supplied.");
+                    }
+                    parameters[name.TrimStart('@')] = value;
                 }
 
                 int? answer = Database.Call(procedure, parameters);
@@ -269,7 +274,7 @@ namespace ChemistryService.Stubs
                 Bytes(new byte[8]);
             }
 
-            /// <summary>ERROR 2812 (class 16), as a server answers a procedure it does not know.</summary>
+            /// <summary>ERROR 2812 (class 16), as a server answers a call it cannot run.</summary>
             public void Error(string message)
             {
                 var error = new TokenWriter();

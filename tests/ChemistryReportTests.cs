@@ -32,6 +32,29 @@ namespace ChemistryService.Tests
         }
 
         [Fact]
+        public async Task ReportSplitAcrossReadsOrSharingOneReadIsStoredWhole()
+        {
+            await using var service = new ServiceHost();
+            int elements = Report.IndexOf("C: ");
+            await ServiceHost.SendAsync(service.ChemistryPort, Report.Substring(0, elements), Report.Substring(elements));
+            await ServiceHost.SendAsync(service.ChemistryPort, Report.Replace("PB12", "PB13") + Report.Replace("PB12", "PB14"));
+            await ServiceHost.WaitUntilAsync(() => service.Database.Rows("ChemistryResult").Count == 12);
+
+            Assert.Equal(new[] { "PB12", "PB13", "PB14" }, service.Database.Rows("ChemistrySample").Select(sample => sample["SampleCode"]));
+            Assert.Empty(service.Database.Rows("RejectedChemistrySample"));
+        }
+
+        [Fact]
+        public async Task ReportWithoutQualityIsStoredWithoutGrade()
+        {
+            await using var service = new ServiceHost();
+            await ServiceHost.SendAsync(service.ChemistryPort, Report.Replace("Quality: S235JR\r\n", ""));
+            await ServiceHost.WaitUntilAsync(() => service.Database.Rows("ChemistryResult").Count == 4);
+
+            Assert.Null(Assert.Single(service.Database.Rows("ChemistrySample"))["GradeName"]);
+        }
+
+        [Fact]
         public async Task SameReportAgainGetsNoSecondSetOfResults()
         {
             await using var service = new ServiceHost();

@@ -44,8 +44,11 @@ namespace ChemistryService.Tests
             _mes.Dispose();
         }
 
-        /// <summary>Connects as an instrument does, once the listener is up, and sends one report.</summary>
-        public static async Task SendAsync(int port, string report)
+        /// <summary>
+        /// Connects as an instrument does, once the listener is up, and sends the parts with a pause
+        /// between them, so that each arrives in a read of its own.
+        /// </summary>
+        public static async Task SendAsync(int port, params string[] parts)
         {
             for (int attempt = 0; ; attempt++)
             {
@@ -53,10 +56,14 @@ namespace ChemistryService.Tests
                 {
                     using var client = new TcpClient();
                     await client.ConnectAsync(IPAddress.Loopback, port);
-                    await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes(report));
+                    foreach (var part in parts)
+                    {
+                        await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes(part));
+                        await Task.Delay(300);
+                    }
                     return;
                 }
-                catch (SocketException) when (attempt < 50)
+                catch (SocketException) when (attempt < 150)
                 {
                     await Task.Delay(100);
                 }

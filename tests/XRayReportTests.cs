@@ -29,6 +29,28 @@ namespace ChemistryService.Tests
         }
 
         [Fact]
+        public async Task ReportSplitAcrossReadsOrSharingOneReadIsStoredWhole()
+        {
+            await using var service = new ServiceHost();
+            int oxides = Report.IndexOf("FeO: ");
+            await ServiceHost.SendAsync(service.XRayPort, Report.Substring(0, oxides), Report.Substring(oxides));
+            await ServiceHost.SendAsync(service.XRayPort, Report.Replace("SL1", "SL2") + Report.Replace("SL1", "SL3"));
+            await ServiceHost.WaitUntilAsync(() => service.Database.Rows("SlagResult").Count == 12);
+
+            Assert.Equal(new[] { "SL1", "SL2", "SL3" }, service.Database.Rows("SlagSample").Select(sample => sample["SampleCode"]));
+        }
+
+        [Fact]
+        public async Task ReportWithoutMethodIsStoredWithoutMethod()
+        {
+            await using var service = new ServiceHost();
+            await ServiceHost.SendAsync(service.XRayPort, Report.Replace("Method: XRF1\r\n", ""));
+            await ServiceHost.WaitUntilAsync(() => service.Database.Rows("SlagResult").Count == 4);
+
+            Assert.Null(Assert.Single(service.Database.Rows("SlagSample"))["Method"]);
+        }
+
+        [Fact]
         public async Task SameReportAgainGetsNoSecondSetOfResults()
         {
             await using var service = new ServiceHost();
