@@ -56,10 +56,13 @@ namespace ChemistryService.Tests
                 {
                     using var client = new TcpClient();
                     await client.ConnectAsync(IPAddress.Loopback, port);
-                    foreach (var part in parts)
+                    for (int part = 0; part < parts.Length; part++)
                     {
-                        await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes(part));
-                        await Task.Delay(300);
+                        if (part > 0)
+                        {
+                            await Task.Delay(300);
+                        }
+                        await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes(parts[part]));
                     }
                     return;
                 }
