@@ -184,7 +184,7 @@ namespace ChemistryService
                 {
                     using var stream = client.GetStream();
 
-                    stream.ReadTimeout = 5000; // 5 secondi di timeout inattivitˆ
+                    stream.ReadTimeout = 5000; // 5 secondi di timeout inattività
                     var buffer = new byte[_maxBuffer];
                     var pending = string.Empty;
                     var closed = false;
@@ -206,7 +206,7 @@ namespace ChemistryService
                             dataLength = 0;
                         }
 
-                        // Nessun dato pi¨ in arrivo = connessione chiusa
+                        // Nessun dato più in arrivo = connessione chiusa
                         closed = dataLength == 0;
 
                         // A message starts at its Date key, so it is whole once the next one starts
