@@ -418,7 +418,7 @@ namespace ChemistryService
                 string sampleCode = hash.GetValueOrDefault("SampleCode")?.Trim() ?? string.Empty;
                 string elementDetails = BuildElementDetails(hash);
                 string sampleDetails = BuildSampleDetails(hash);
-                string? gradeTypeName = null;
+                string? sampleTypeName = null;
                 int sampleSequence = 0;
 
                 if (string.IsNullOrWhiteSpace(heatName))
@@ -456,7 +456,7 @@ namespace ChemistryService
 
                 if (!string.IsNullOrWhiteSpace(sampleCode))
                 {
-                    gradeTypeName = GetSampleTypeName(sampleCode);
+                    sampleTypeName = GetSampleTypeName(sampleCode);
                     sampleSequence = GetSampleSequence(sampleCode);
                 }
 
