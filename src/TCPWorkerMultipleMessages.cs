@@ -294,8 +294,7 @@ namespace ChemistryService
 
         private static Dictionary<string, string> JsonToDictionary(string json)
         {
-            var dictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
-            return dictionary;
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
         }
 
         private static string ExtractDate(string message)
@@ -559,14 +558,14 @@ namespace ChemistryService
                         cmd.CommandType = CommandType.StoredProcedure;
 
                         cmd.Parameters.AddWithValue("@Reason", reason);
-                        cmd.Parameters.AddWithValue("@HeatName", string.IsNullOrWhiteSpace(heatName) ? (object)DBNull.Value : heatName);
-                        cmd.Parameters.AddWithValue("@SampleCode", string.IsNullOrWhiteSpace(sampleCode) ? (object)DBNull.Value : sampleCode);
+                        cmd.Parameters.AddWithValue("@HeatName", string.IsNullOrWhiteSpace(heatName) ? DBNull.Value : heatName);
+                        cmd.Parameters.AddWithValue("@SampleCode", string.IsNullOrWhiteSpace(sampleCode) ? DBNull.Value : sampleCode);
                         cmd.Parameters.AddWithValue("@GradeName", hash.GetValueOrDefault("Grade") ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@Technician", hash.GetValueOrDefault("Operator") ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@StandardName", hash.GetValueOrDefault("TypeStandard") ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@ResultsDate", timestamp);
-                        cmd.Parameters.AddWithValue("@SampleDetails", string.IsNullOrWhiteSpace(sampleDetails) ? (object)DBNull.Value : sampleDetails);
-                        cmd.Parameters.AddWithValue("@ChemistryResults", string.IsNullOrWhiteSpace(elementDetails) ? (object)DBNull.Value : elementDetails);
+                        cmd.Parameters.AddWithValue("@SampleDetails", string.IsNullOrWhiteSpace(sampleDetails) ? DBNull.Value : sampleDetails);
+                        cmd.Parameters.AddWithValue("@ChemistryResults", string.IsNullOrWhiteSpace(elementDetails) ? DBNull.Value : elementDetails);
 
                         await cmd.ExecuteNonQueryAsync();
                     }

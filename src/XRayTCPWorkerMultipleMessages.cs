@@ -347,14 +347,7 @@ public class XRayTCPWorkerMultipleMessages : BackgroundService
             // The month comes first, month and day take one or two digits, and the hour is 12-hour
             // with AM/PM, matching the date pattern in ParseMessageToJsonWithDate.
             string format = "M/d/yyyy h:mm:ss tt";
-            DateTime dateTime = DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
-
-            // The round trip through a second text format yields the same date and time as the
-            // first parse.
-            string targetFormat = "dd/MM/yyyy HH:mm:ss";
-            string formattedDate = dateTime.ToString(targetFormat, CultureInfo.InvariantCulture);
-
-            return DateTime.ParseExact(formattedDate, targetFormat, CultureInfo.InvariantCulture);
+            return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
         }
         catch (Exception ex)
         {
