@@ -21,12 +21,12 @@ namespace ChemistryService
         private string _connectionString;
 
         private Element[] _elements = Array.Empty<Element>();
-        private System.Net.IPAddress _ipAddress = System.Net.IPAddress.Any;
+        private IPAddress _ipAddress = IPAddress.Any;
 
         private readonly ConcurrentQueue<string> _messageQueue = new ConcurrentQueue<string>();
         private readonly SemaphoreSlim _queueSemaphore = new SemaphoreSlim(0);
 
-        private System.Net.Sockets.TcpListener _listener;
+        private TcpListener _listener;
         private Task? _queueProcessingTask;
         private volatile bool _restartListener = false;
 
@@ -41,7 +41,7 @@ namespace ChemistryService
             _elements = _configuration.GetSection("ChemistryService:Elements").Get<Element[]>() ?? Array.Empty<Element>();
 
             var ipString = _configuration.GetValue<string>("ChemistryService:TCPIPAddress");
-            if (!string.IsNullOrWhiteSpace(ipString) && System.Net.IPAddress.TryParse(ipString, out var parsedIp))
+            if (!string.IsNullOrWhiteSpace(ipString) && IPAddress.TryParse(ipString, out var parsedIp))
             {
                 _ipAddress = parsedIp;
             }
@@ -63,7 +63,7 @@ namespace ChemistryService
 
             try
             {
-                _listener = new System.Net.Sockets.TcpListener(_ipAddress, _tcpPort);
+                _listener = new TcpListener(_ipAddress, _tcpPort);
                 _listener.Start();
                 _logger.LogInformation("TCP Listener started on Address {Address} and Port {Port}", _ipAddress, _tcpPort);
             }
@@ -89,7 +89,7 @@ namespace ChemistryService
                             _listener?.Stop();
                             // Rebinding picks up the new network state on the same configured
                             // address and port.
-                            _listener = new System.Net.Sockets.TcpListener(_ipAddress, _tcpPort);
+                            _listener = new TcpListener(_ipAddress, _tcpPort);
                             _listener.Start();
 
                             _logger.LogInformation("TCP Listener restarted on Address {Address} and Port {Port}", _ipAddress, _tcpPort);
@@ -176,7 +176,7 @@ namespace ChemistryService
                 _logger.LogError(ex, "Error while trying to restart TCP listener after network change.");
             }
         }
-        private async Task HandleClientAsync(System.Net.Sockets.TcpClient client, CancellationToken stoppingToken)
+        private async Task HandleClientAsync(TcpClient client, CancellationToken stoppingToken)
         {
             try
             {
@@ -211,7 +211,7 @@ namespace ChemistryService
 
                         // A message starts at its Date key, so it is whole once the next one starts
                         // or the connection closes or times out.
-                        pending += System.Text.Encoding.UTF8.GetString(buffer, 0, dataLength);
+                        pending += Encoding.UTF8.GetString(buffer, 0, dataLength);
                         var nextMessage = Regex.Match(pending, "\\sDate:");
                         while (nextMessage.Success || (closed && pending.Length > 0))
                         {
@@ -221,7 +221,7 @@ namespace ChemistryService
 
                             // Line breaks are collapsed to spaces so the whole message can be
                             // tokenised on spaces.
-                            var cleaned = System.Text.RegularExpressions.Regex.Replace(receivedData, "[\\r\\n]+", " ");
+                            var cleaned = Regex.Replace(receivedData, "[\\r\\n]+", " ");
                             _logger.LogInformation("Chemistry - receivedData: {receivedData}", cleaned);
 
                             var jsonResult = ParseMessageToJsonWithDate(cleaned);
